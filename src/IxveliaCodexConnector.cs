@@ -126,16 +126,16 @@ public sealed partial class CodexDesktop:IDesktopLifecycle {
  /// Processes that exited or can't be inspected count as not owned.
  /// </summary>
  public bool Owns(int pid){try{using(Process p=Process.GetProcessById(pid))return String.Equals(Path.GetFullPath(p.MainModule.FileName),executable,StringComparison.OrdinalIgnoreCase);}catch(Exception ex){if(ex is ArgumentException||ex is InvalidOperationException||ex is Win32Exception||ex is NotSupportedException)return false;throw;}}
- public bool IsRunning(){foreach(Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable)))using(p)if(Owns(p.Id))return true;return false;}
+ public bool IsRunning(){Process[] all=Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable));try{foreach(Process p in all)if(Owns(p.Id))return true;return false;}finally{foreach(Process p in all)p.Dispose();}}
  /// <summary>
  /// Tries the foreground root window (GA_ROOT), then a process main window, then the first unowned
  /// top-level window that is visible or carries one of the two titles.
  /// </summary>
  public IntPtr Window(){uint pid;IntPtr foreground=GetAncestor(GetForegroundWindow(),2);GetWindowThreadProcessId(foreground,out pid);if(foreground!=IntPtr.Zero&&Owns((int)pid))return foreground;
-  foreach(Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable)))using(p)try{if(Owns(p.Id)&&p.MainWindowHandle!=IntPtr.Zero)return p.MainWindowHandle;}catch(InvalidOperationException){}
+  Process[] all=Process.GetProcessesByName(Path.GetFileNameWithoutExtension(executable));try{foreach(Process p in all)try{if(Owns(p.Id)&&p.MainWindowHandle!=IntPtr.Zero)return p.MainWindowHandle;}catch(InvalidOperationException){}}finally{foreach(Process p in all)p.Dispose();}
   IntPtr found=IntPtr.Zero;EnumWindows((window,unused)=>{uint windowPid;GetWindowThreadProcessId(window,out windowPid);if(GetWindow(window,4)!=IntPtr.Zero||!Owns((int)windowPid))return true;var text=new StringBuilder(256);GetWindowText(window,text,text.Capacity);if(IsWindowVisible(window)||text.ToString()=="ChatGPT"||text.ToString()=="Codex"){found=window;return false;}return true;},IntPtr.Zero);return found;}
  public void RequestQuit(){IntPtr window=Window();if(window==IntPtr.Zero)throw new InvalidOperationException("Show Codex from the taskbar, then select Open Codex again.");Focus(window);Shortcut(81); /* Ctrl+Q */}
- public void Launch(){var manager=(IApplicationActivationManager)new ApplicationActivationManager();uint ignored;int hr=manager.ActivateApplication(applicationId,"",0,out ignored);if(hr<0)Marshal.ThrowExceptionForHR(hr);Marshal.FinalReleaseComObject(manager);}
+ public void Launch(){var manager=(IApplicationActivationManager)new ApplicationActivationManager();try{uint ignored;int hr=manager.ActivateApplication(applicationId,"",0,out ignored);if(hr<0)Marshal.ThrowExceptionForHR(hr);}finally{Marshal.FinalReleaseComObject(manager);}}
  public void OpenNewChat(){ProcessStartInfo info=new ProcessStartInfo("codex://threads/new");info.UseShellExecute=true;using(Process.Start(info)){}}
  /// <summary>
  /// SW_RESTORE first. SetForegroundWindow can be refused, so the foreground root is compared to
