@@ -74,7 +74,7 @@ static class BrowserSignIn {
       if(number==1){server.StandardInput.WriteLine("{\"method\":\"initialized\"}");server.StandardInput.Flush();
        Send(server,2,"account/gatewayOAuth/read",null);}
       // When the server already reports success, no login is started and no browser page opens.
-      if(number==2){Dictionary<string,object> oauth=Object(data["result"]);if(Text(oauth,"providerId")!="ixvelia-desktop")
+      if(number==2){Dictionary<string,object> oauth=Object(data["result"]);if(Text(oauth,"providerId")!=Configuration.Provider)
         throw new IOException("Codex selected another provider. Review your managed settings before connecting.");
        if(Text(oauth,"status")=="succeeded")return;
        Send(server,3,"account/gatewayOAuth/login",null);}}

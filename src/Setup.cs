@@ -82,7 +82,7 @@ internal static class Setup
             if (!DesktopExecutable.StartsWith(packagePath.ToString() + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(DesktopExecutable))
                 throw new IOException("The Codex application path is invalid.");
             // The returned id has the form family!ApplicationId.
-            return "OpenAI.Codex_2p2nqsd0c76g0!" + application.Attributes["Id"]!.Value;
+            return Family + "!" + application.Attributes["Id"]!.Value;
         }
         finally
         {
@@ -181,7 +181,7 @@ internal static class Setup
         Registry.CurrentUser.DeleteSubKeyTree(RegistryPath, false);
         // Delete the link handler only if it still points at this install, so a handler registered
         // by another copy survives.
-        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Classes\ixvelia-codex\shell\open\command"))
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ProtocolPath + @"\shell\open\command"))
             if (key != null && (string)key.GetValue("")! == "\"" + InstalledExe + "\" --open \"%1\"")
                 Registry.CurrentUser.DeleteSubKeyTree(ProtocolPath, false);
         // Removed only when empty, so files put there by anything else are kept.
@@ -332,7 +332,7 @@ internal static class Setup
                 // waits through Invoke, while Change is queued with BeginInvoke. A
                 // SocketException, for example from a port already in use, leaves only the buttons
                 // working.
-                try { control = new LocalControl(() => Invoke(new Func<object>(Snapshot)), connect => BeginInvoke(new Action(async () => await Change(connect))), 48125); }
+                try { control = new LocalControl(() => Invoke(new Func<object>(Snapshot)), connect => BeginInvoke(new Action(async () => await Change(connect))), LocalControl.Port); }
                 catch (SocketException) { feedback.Text = "Website controls are unavailable. Use the buttons here."; }
             };
             // The form owns the icon and the bitmap made from it, so both are disposed here.
