@@ -106,11 +106,11 @@ internal static class Setup
     {
         Directory.CreateDirectory(DirectoryPath);
         if (File.Exists(PreferencesPath)) File.Delete(PreferencesPath);
-        string model;
+        string catalog;
         using (Stream resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Ixvelia.Models")!)
         using (var reader = new StreamReader(resourceStream, Encoding.UTF8))
-            model = reader.ReadToEnd();
-        Configuration.WriteAtomic(Catalog, model);
+            catalog = reader.ReadToEnd();
+        Configuration.WriteAtomic(Catalog, catalog);
         // Skipped when already running from the installed path, because a file cannot be copied
         // onto itself.
         if (!string.Equals(Path.GetFullPath(Application.ExecutablePath), InstalledExe, StringComparison.OrdinalIgnoreCase))
@@ -303,9 +303,9 @@ internal static class Setup
             MaximizeBox = false;
             BackColor = Color.FromArgb(249, 252, 250);
             Font = new Font("Segoe UI", 10F);
-            using (Stream resourceIcon = Assembly.GetExecutingAssembly().GetManifestResourceStream("Ixvelia.Icon")!)
-            using (var iconStream = new Icon(resourceIcon))
-                Icon = (Icon)iconStream.Clone();
+            using (Stream iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Ixvelia.Icon")!)
+            using (var icon = new Icon(iconStream))
+                Icon = (Icon)icon.Clone();
             ShowIcon = true;
             var mark = new PictureBox { Image = Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.StretchImage, Location = new Point(29, 31), Size = new Size(36, 36) };
             var title = new Label { Text = Product, Font = new Font("Segoe UI Semibold", 24F), ForeColor = Color.FromArgb(0, 104, 67), AutoSize = true, Location = new Point(77, 23) };
