@@ -64,7 +64,7 @@ static class BrowserSignIn {
      // Null means the server closed standard output.
      string line=await read; if(line==null)throw new IOException("Codex closed its connection before sign-in completed.");
      // Lines that aren't valid JSON are skipped.
-     Dictionary<string,object> data;try{data=Json.Deserialize<Dictionary<string,object>>(line);}catch(System.ArgumentException){continue;}
+     Dictionary<string,object> data;try{data=Json.Deserialize<Dictionary<string,object>>(line);}catch(ArgumentException){continue;}
      // Only responses carry an id; notifications fall through to the method check. Any error
      // response aborts sign-in, and ids that aren't integers are skipped.
      object id;if(data.TryGetValue("id",out id)&&id!=null){ int number;if(!int.TryParse(id.ToString(),out number))continue;

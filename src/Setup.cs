@@ -418,9 +418,7 @@ internal static class Setup
                     // Stop before browser sign-in if the window began closing during the install
                     // step.
                     operation.Token.ThrowIfCancellationRequested();
-                    string codexExecutable = CodexExecutable;
-                    string codexHome = Path.GetFullPath(CodexHome);
-                    await BrowserSignIn.ConnectCancellable(codexExecutable, codexHome, status => feedback.Text = status, operation.Token);
+                    await BrowserSignIn.ConnectCancellable(CodexExecutable, Path.GetFullPath(CodexHome), status => feedback.Text = status, operation.Token);
                 }
                 else Configuration.Disconnect(ConfigPath, StatePath);
                 restartRequired = true;
